@@ -1,4 +1,3 @@
-using LordeTix.StringSubstitution;
 using Sagede.Core.Tools;
 using Sagede.OfficeLine.Data;
 using Sagede.OfficeLine.Data.Entities.Main;
@@ -723,7 +722,7 @@ namespace LordeTix.Beleggenerator
             if (belegKopf.Liefertermin != null)
             {
                 sageBeleg.Liefertermin = Converter.AsDate(belegKopf.Liefertermin);
-                sageBeleg.Lieferwoche = Converter.AsInteger($"{belegKopf.Liefertermin.Value.Year}{Sagede.OfficeLine.Shared.Converter.Kalenderwoche(Converter.AsDate(belegKopf.Liefertermin))}");
+                sageBeleg.Lieferwoche = Converter.AsInteger($"{belegKopf.Liefertermin.Value.Year}{Converter.Kalenderwoche(Converter.AsDate(belegKopf.Liefertermin))}");
             }
 
             // Kopffelder Mapping
@@ -881,7 +880,7 @@ namespace LordeTix.Beleggenerator
                 if(row.Liefertermin != null)
                 {
                     sageBelegPosition.Liefertermin = Converter.AsDate(row.Liefertermin);
-                    sageBelegPosition.Lieferwoche = Converter.AsInteger($"{row.Liefertermin.Value.Year}{Sagede.OfficeLine.Shared.Converter.Kalenderwoche(Converter.AsDate(row.Liefertermin))}");
+                    sageBelegPosition.Lieferwoche = Converter.AsInteger($"{row.Liefertermin.Value.Year}{Converter.Kalenderwoche(Converter.AsDate(row.Liefertermin))}");
                 }
 
                 // Memo

@@ -6,7 +6,7 @@ namespace LordeTix.Beleggenerator
     /// <summary>
     /// Diverse Konvertierroutine
     /// </summary>
-    internal class Converter
+    internal static class Converter
     {
         /// <summary>
         /// Wie AsString mit maximaler Länge des strings
@@ -26,7 +26,7 @@ namespace LordeTix.Beleggenerator
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public static string AsString(object value)
+        public static string AsString(this object value)
         {
             // null, DBNull and "" all give empty text. A string of blanks is returned unchanged.
             if (IsEmpty(value))
@@ -127,7 +127,7 @@ namespace LordeTix.Beleggenerator
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public static int? AsIntegerOrNull(object value)
+        public static int? AsIntegerOrNull(this object value)
         {
             if (IsEmpty(value))
                 return null;
@@ -306,7 +306,7 @@ namespace LordeTix.Beleggenerator
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public static double? AsDoubleOrNull(object value)
+        public static double? AsDoubleOrNull(this object value)
         {
             if (IsEmpty(value))
                 return null;
@@ -431,7 +431,7 @@ namespace LordeTix.Beleggenerator
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public static bool AsBoolean(object value)
+        public static bool AsBoolean(this object value)
         {
             if (IsEmpty(value))
                 return false;

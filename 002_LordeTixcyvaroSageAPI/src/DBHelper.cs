@@ -1,4 +1,3 @@
-using Sagede.OfficeLine.Data.Main;
 using Sagede.OfficeLine.Engine;
 using System;
 using System.Collections.Generic;

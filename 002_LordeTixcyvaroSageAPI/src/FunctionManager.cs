@@ -142,8 +142,8 @@ namespace LordeTix.cyvaro.SageAPI
 
                         var generator = new BeleggeneratorAPIFunction(SageMandant, item);
                         var generieren = generator.BelegGenerieren(ref resultMessage);
-                        TraceLog.LogVerbose($"Beleg generieren erfolgreich {generieren.Result}, {generieren.Count} Belege generiert");
-                        if (generieren.Result && generieren.Count > 0 && (preview || print))
+                        TraceLog.LogVerbose($"Beleg generieren erfolgreich {generieren.Success}, {generieren.Belege} Belege generiert");
+                        if (generieren.Success && generieren.Belege > 0 && (preview || print))
                         {
                             using (var helper = new BelegPrinthelper(Context, item.GetAuthToken()))
                             {

@@ -1,5 +1,4 @@
 using Sagede.Core.Data;
-using Sagede.OfficeLine.Data.SessionObjectModel.DataSets.Main.TableAdapters;
 using Sagede.Shared.RealTimeData;
 using Sagede.Shared.RealTimeData.Common;
 using Sagede.Shared.RealTimeData.Common.Enumerations;

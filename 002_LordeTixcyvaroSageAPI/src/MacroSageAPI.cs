@@ -51,7 +51,7 @@ namespace LordeTix.cyvaro.SageAPI
 
                         var dbhelper = new DBHelper(_context);
 
-                        dbhelper.Update(table, keyFields, updateFields, ignoreFields, _item.GetFelderFromJSON());
+                        dbhelper.Update(table, keyFields, updateFields, ignoreFields, _item.GetFelderFromJSON(true));
 
                         TraceLog.LogVerbose("Macro erfolgreich Update Tabelle " + table);
                     }
@@ -80,7 +80,7 @@ namespace LordeTix.cyvaro.SageAPI
                         int? tan;
                         // Both field names are passed by ref, and DBHelper may replace them. The
                         // generated values are written back under whatever names it leaves.
-                        dbhelper.Insert(table, ref autoField, ref tanField, insertFields, ignoreFields, _item.GetFelderFromJSON(), out autoID, out tan);
+                        dbhelper.Insert(table, ref autoField, ref tanField, insertFields, ignoreFields, _item.GetFelderFromJSON(true), out autoID, out tan);
 
                         // A null ID means no value was generated, so the item variable stays
                         // untouched.

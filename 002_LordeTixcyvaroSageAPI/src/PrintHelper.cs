@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using static Sagede.OfficeLine.Shared.ServerConfiguration.ServerConfigurationProxy;
-using Sagede.Core.Utils.Helpers;
 using System.Security.Permissions;
 using System.Reflection;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using Sagede.Core.Data;
 using Sagede.OfficeLine.Shared.RealTimeData.MacroProcess;
 using Sagede.Shared.RealTimeData.Common;
-using Sagede.OfficeLine.Shared.CoreUI;
 
 
 namespace LordeTix.cyvaro.SageAPI

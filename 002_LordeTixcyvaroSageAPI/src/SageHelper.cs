@@ -1,10 +1,7 @@
 using System.Data;
 using Microsoft.Win32;
 using System.IO;
-using Sagede.Shared.Wawi.Printing.Reporting;
 using Sagede.Shared.RealTimeData.Common;
-using Sagede.OfficeLine.Wawi.Basic.OpenFormsLib;
-using Sagede.OfficeLine.Shared.CoreUI;
 namespace LordeTix.cyvaro.SageAPI
 {
     public class SageHelper

@@ -541,7 +541,7 @@ namespace LordeTix.cyvaro.SageAPI
 	/// Conversions that treat null, DBNull and "" as empty. On empty input they return a default
 	/// (0, "", false, MinValue) or null, and conversion errors are caught the same way.
 	/// </summary>
-	public class StaticConvert
+	public static class StaticConvert
 	{
         /// <summary>
         /// Überprüft den Wert, ob er leer ist und kürzt ihn ggf. mit der angegebenen Maximallänge.
@@ -562,7 +562,7 @@ namespace LordeTix.cyvaro.SageAPI
 		/// Überprüft den Wert, ob er leer ist
 		/// </summary>
 		/// <param name="value">zu prüfender Wert, dabei sind null, DBNull und String.Empty leer</param>
-		public static string AsString(object value)
+		public static string AsString(this object value)
 		{
 			if (IsEmpty(value))
 			{
@@ -627,7 +627,7 @@ namespace LordeTix.cyvaro.SageAPI
 		/// Überprüft den Wert, ob er leer ist
 		/// </summary>
 		/// <param name="value">zu prüfender Wert, dabei sind null, DBNull und String.Empty leer</param>
-		public static int AsInteger(object value)
+		public static int AsInteger(this object value)
 		{
 			// Boolean words are matched in German and English, in any case. A string word "true"
 			// gives 1, but a bool true gives -1.
@@ -1030,7 +1030,7 @@ namespace LordeTix.cyvaro.SageAPI
 		/// <summary>
 		/// Null gives today. Otherwise the time part is dropped.
 		/// </summary>
-		public static DateTime AsDate(DateTime? datum)
+		public static DateTime AsDate(this DateTime? datum)
 		{
 			if (datum.HasValue)
 			{
@@ -1303,7 +1303,7 @@ namespace LordeTix.cyvaro.SageAPI
 		/// Formatiert Dateipfade ins Windows Format bzw. bereinigt UNC
 		/// </summary>
 		/// <param name="path">Dateipfad</param>
-		public static string CleanPath(string path)
+		public static string CleanPath(this string path)
 		{
 			if (String.IsNullOrWhiteSpace(path))
 			{

@@ -133,7 +133,7 @@ namespace LordeTix.cyvaro.SageAPI
         /// <param name="a">String A.</param>
         /// <param name="b">String B.</param>
         /// <returns>Are strings equal?</returns>
-        public static bool EqualsIgnoreCase(string a, string b)
+        public static bool EqualsIgnoreCase(this string a, string b)
         {
             // Comparison is ordinal. Two nulls are equal, but null and the empty string are not.
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
@@ -239,7 +239,7 @@ namespace LordeTix.cyvaro.SageAPI
         /// <param name="bracketClose">Sign to put behind string (optional, bracketOpen used if not specified).</param>
         /// <param name="skipEmpty">Skip empty strings?</param>
         /// <returns>CSV string.</returns>
-        public static string MakeCSV(IEnumerable<string> strings, string separator = ",", string bracketOpen = null, string bracketClose = null, bool skipEmpty = false)
+        public static string MakeCSV(this IEnumerable<string> strings, string separator = ",", string bracketOpen = null, string bracketClose = null, bool skipEmpty = false)
         {
             if (strings == null)
             {

@@ -429,7 +429,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
             values["Mandant"] = Parent.Mandant.Id;
             values["AuspraegungID"] = AuspraegungsHandle;
             var lager = Lagerplatz.FirstOrDefault();
-            values["PlatzID"] = lager?.PlatzHandle;
+            values["PlatzID"] = lager?.PlatzHandle > 0 ? lager.PlatzHandle : (int?)null;
             values["Chargen"] = lager?.ChargenCollection == null ? null : string.Join(";", lager.ChargenCollection.Select(c => $"{c.Menge.ToString(CultureInfo.InvariantCulture)}|{c.Charge}"));
             values["Seriennummern"] = lager?.SeriennummernEintraege == null ? null : string.Join(",", lager.SeriennummernEintraege.Select(s => s.Seriennummer));
             return values;

@@ -80,7 +80,7 @@ namespace LordeTix.Beleggenerator
         /// <summary>
         /// Typen, die einen Artikel zulassen
         /// </summary>
-        private static HashSet<Positionstyp> _artikelPosTyp;
+        private static HashSet<Positionstyp> _artikelPosTyp = new HashSet<Positionstyp> { Positionstyp.Artikel, Positionstyp.Alternativ, Positionstyp.Optional, Positionstyp.KeinArtikeltext };
 
         /// <summary>
         /// Initialisiert und erstellt Klasse BelegGeneratorManager
@@ -291,9 +291,9 @@ namespace LordeTix.Beleggenerator
         /// Ruft die Positionen über DataTable ab
         /// </summary>
         /// <returns></returns>
-        public DataTable GetPositionenTable(BelegRow belegeRow)
+        public IEnumerable<DataRow> GetPositionenTable(BelegRow belegeRow)
         {
-            var res = _positionen.Clone();
+            var res = new List<DataRow>();
             foreach (DataRow row in _positionen.Rows)
             {
                 bool ok = true;
@@ -310,7 +310,7 @@ namespace LordeTix.Beleggenerator
 
                 if (ok)
                 {
-                    res.ImportRow(row);
+                    res.Add(row);
                 }
             }
 
@@ -399,10 +399,10 @@ namespace LordeTix.Beleggenerator
             // positionen Lesen
             if (Config.PositionenLaden)
             {
-                DataTable positionenTable;
+                IEnumerable<DataRow> positionenTable;
                 if (_positionen == null)
                 {
-                    positionenTable = GetPositionenData(belegKopf.HeadRow); // Daten holen
+                    positionenTable = GetPositionenData(belegKopf.HeadRow)?.Rows.Cast<DataRow>(); // Daten holen
                 }
                 else
                 {
@@ -415,7 +415,7 @@ namespace LordeTix.Beleggenerator
                 }
 
                 belegKopf.Rows.Clear();
-                foreach (DataRow row in positionenTable.Rows)
+                foreach (DataRow row in positionenTable)
                 {
                     var belegRowPos = new BelegRow(Config, row);
                     if (!belegRowPos.Init()) { return false; }

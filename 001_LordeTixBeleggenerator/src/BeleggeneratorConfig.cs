@@ -152,9 +152,9 @@ namespace LordeTix.Beleggenerator
             // keep their XML order because OrderBy is stable.
             BelegeOrderFields = BelegeFields.Where(f => f.IsOrderFeld).OrderBy(f => f.Order.Value).ToList();
 
-            XElement positionenRoot = XMLRoot.Elements("Positionen").FirstOrDefault();
-            // The Positionen node is optional. Without it, the Positionen lists and names stay
-            // unset, although PositionenLaden can still become true through hasPositionTable.
+            XElement positionenRoot = XMLRoot.Elements("Positionen").FirstOrDefault() ?? new XElement("Positionen");
+            // The Positionen node is optional. Without it, an empty one stands in: the lists are empty
+            // and the names blank, although PositionenLaden can still become true through hasPositionTable.
             if (positionenRoot != null)
             {
                 _XMLElement = positionenRoot;

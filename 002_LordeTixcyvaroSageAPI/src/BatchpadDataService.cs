@@ -113,7 +113,7 @@ namespace LordeTix.cyvaro.SageAPI
 					}
 					else
 					{
-						pluginItem.Message.Append(msg, Environment.NewLine);
+						pluginItem.Message = pluginItem.Message.Append(msg, Environment.NewLine);
 					}
 					return DataActionResult.Succeeded(pluginItem);
 				}

@@ -122,7 +122,7 @@ namespace LordeTix.cyvaro.SageAPI
 						{
     						TraceLog.LogVerbose(string.Format("{0} Bytes aus File {1} gelesen", bytes?.Length, strFileName));
     
-    						if (bytes.Length > maxSize * 1014 * 1014)
+    						if (bytes.Length > maxSize * 1024 * 1024)
     						{
         						using (var rm = new ResourceManager(context))
         						{

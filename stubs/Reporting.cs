@@ -72,6 +72,7 @@ namespace Sagede.Shared.ReportViewerControl
 
         private static byte[] Pdf(List<string> lines)
         {
+            var encoding = Encoding.GetEncoding(1252);
             var text = new StringBuilder("BT /F1 10 Tf 40 800 Td 12 TL\n");
             foreach (var line in lines)
             {
@@ -84,11 +85,10 @@ namespace Sagede.Shared.ReportViewerControl
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-                $"<< /Length {Encoding.GetEncoding(1252).GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
+                $"<< /Length {encoding.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
             };
             var pdf = new StringBuilder("%PDF-1.4\n");
             var offsets = new List<int>();
-            var encoding = Encoding.GetEncoding(1252);
             for (int i = 0; i < objects.Length; i++)
             {
                 offsets.Add(encoding.GetByteCount(pdf.ToString()));

@@ -120,6 +120,18 @@ namespace LordeTix.Tests
         }
 
         [Fact]
+        public void Each_service_answers_get_template_with_a_blank_entity()
+        {
+            using (var host = new TestHost())
+            {
+                var request = new DataActionRequest();
+                Assert.Equal(string.Empty, host.Service<APIDataService>().GetTemplate(request).Data["FunctionName"]);
+                Assert.Equal(string.Empty, host.Service<BatchpadDataService>().GetTemplate(request).Data["Service"]);
+                Assert.Equal(string.Empty, host.Service<BlobDataService>().GetTemplate(request).Data["FileName"]);
+            }
+        }
+
+        [Fact]
         public void An_unknown_function_without_plugin_does_nothing()
         {
             using (var host = new TestHost())

@@ -78,6 +78,19 @@ namespace LordeTix.Tests
         }
 
         [Fact]
+        public void A_sales_address_number_finds_the_customer_account_for_passed_tables()
+        {
+            var kopf = new DataTable();
+            kopf.Columns.Add("Adresse", typeof(int));
+            kopf.Rows.Add(200);
+            using (var host = new TestHost())
+            {
+                Generate(host, @"<Beleggenerator><Belege><Feld Ziel=""Belegkennzeichen"" Standard=""VRE""/><Feld Ziel=""VKA0AdressNummer"" Quelle=""Adresse""/></Belege></Beleggenerator>", kopf: kopf);
+                Assert.Equal("D20000|200", host.Rows("SELECT A0Konto, Adresse FROM KHKVKBelege"));
+            }
+        }
+
+        [Fact]
         public void Job3_macro_returns_the_generated_documents()
         {
             using (var host = HostWithImport())

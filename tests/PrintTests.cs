@@ -58,6 +58,22 @@ namespace LordeTix.Tests
         }
 
         [Fact]
+        public void A_purchase_document_is_named_after_itself()
+        {
+            using (var host = HostWithDocument())
+            {
+                host.Sql(@"INSERT INTO KHKEKBelege (Mandant, Belegkennzeichen, Belegart, Belegjahr, Belegnummer, A0Konto) VALUES (1, 'EBE', 'Bestellung', 2025, 4, 'K70000');
+                    INSERT INTO KHKDruckprozesse2 VALUES (6, 1, 4100, 'EK'); INSERT INTO KHKDruckprozesseBelegarten2 VALUES (6, 'EBE', 1);
+                    INSERT INTO KHKDruckprozesseDruckbelege2 VALUES (2, 6, 1, 'EKBestellung.rpt', 0, 1, 1);");
+                var result = Call(host, PrintRequest("SageAPIFunction.Belegdruck", $"BelID:=1;Preview:=ja;Directory:={host.Folder}"));
+
+                string file = (string)result.Data["APIResult"];
+                Assert.Equal("Bestellung_2025-4.pdf", Path.GetFileName(file.Replace('\\', '/')));
+                Assert.Contains("Bericht: EKBestellung.rpt", Pdf(file));
+            }
+        }
+
+        [Fact]
         public void Job8_generation_prints_the_new_document()
         {
             using (var host = HostWithDocument())

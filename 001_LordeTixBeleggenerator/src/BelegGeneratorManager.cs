@@ -1151,6 +1151,11 @@ namespace LordeTix.Beleggenerator
         {
             string sql = $"SELECT Kto FROM KHKKontokorrent WHERE Adresse={adresseID} AND KtoArt='D' AND Mandant={Mandant.Id}";
 
+            if (Connection == null)
+            {
+                Context.OpenConnection(Config.ConnectionString);
+            }
+
             using (DbCommand command = Connection.CreateCommand())
             {
                 // fülle Werte

@@ -61,8 +61,8 @@ internal class BelegPrinthelper : PrintHelper
             {
                 // Without an explicit file name, the name becomes Belegart_Year-Number.pdf, for
                 // example X_2021-17.pdf.
-                string eBelegArt = BelegLookup(belId, "Belegart");
-                string eBelegNr = BelegLookup(belId, "CAST(Belegjahr as VARCHAR(4))+ '-' + CAST(Belegnummer as varchar(50))");
+                string eBelegArt = BelegLookup(belId, "Belegart", erfassungsArt);
+                string eBelegNr = BelegLookup(belId, "CAST(Belegjahr as VARCHAR(4))+ '-' + CAST(Belegnummer as varchar(50))", erfassungsArt);
                 file = $"{eBelegArt}_{eBelegNr}.pdf";
                 // With several reports, the report name prefix keeps the files from overwriting
                 // each other.
@@ -115,8 +115,8 @@ internal class BelegPrinthelper : PrintHelper
         return reportList;
     }
 
-    private string BelegLookup(int belId, string spalte)
+    private string BelegLookup(int belId, string spalte, int erfassungsArt)
     {
-        return SageMandant.MainDevice.ConnectionAdoNet.Lookup.GetString(spalte, "KHKVKBelege", $"BelID = {belId} AND Mandant = {SageMandantID}");
+        return SageMandant.MainDevice.ConnectionAdoNet.Lookup.GetString(spalte, (erfassungsArt == 4000) ? "KHKVKBelege" : "KHKEKBelege", $"BelID = {belId} AND Mandant = {SageMandantID}");
     }
 }

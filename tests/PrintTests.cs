@@ -39,7 +39,14 @@ namespace LordeTix.Tests
             return text;
         }
 
-        private static string Spooled(string printer, string file) => Path.Combine(PdfDocumentProcessor.SpoolFolder(printer), Path.GetFileName(file));
+        /// <summary>The PDF spooled to a printer, taken out of its spool folder.</summary>
+        private static string TakeSpooled(string printer, string file)
+        {
+            string path = Path.Combine(PdfDocumentProcessor.SpoolFolder(printer), file);
+            string pdf = Pdf(path);
+            File.Delete(path);
+            return pdf;
+        }
 
         [Fact]
         public void Job7_document_print_preview_returns_the_pdf_named_after_the_document()
@@ -87,7 +94,7 @@ namespace LordeTix.Tests
                 Assert.True(result.Status == DataActionStatus.Succeeded, result.Message);
                 Assert.Equal("2|D20000", host.Rows("SELECT BelID, A0Konto FROM KHKVKBelege WHERE BelID = 2"));
                 Assert.Null(result.Data["APIResult"]);
-                Assert.Contains("BelegHandle \\(Integer\\) = 2", Pdf(Spooled(null, name)));
+                Assert.Contains("BelegHandle \\(Integer\\) = 2", TakeSpooled(null, name));
             }
         }
 
@@ -106,7 +113,7 @@ namespace LordeTix.Tests
                 Assert.Contains("Stichtag \\(Datetime\\) = 2026-12-01", pdf);
                 Assert.Contains("Alle \\(Boolean\\) = -1", pdf);
                 Assert.Contains("Text \\(String\\) = abc", pdf);
-                Assert.True(File.Exists(Spooled("Buero", name + ".pdf")));
+                Assert.Contains("Bericht: Liste.rpt", TakeSpooled("Buero", name + ".pdf"));
             }
         }
 
@@ -175,7 +182,7 @@ namespace LordeTix.Tests
 
                 Assert.False(cancel, message);
                 Assert.Contains("Bericht: VKLieferschein.rpt", Pdf((string)record["APIResult"]));
-                Assert.True(File.Exists(Spooled(null, name)));
+                Assert.Contains("Bericht: VKLieferschein.rpt", TakeSpooled(null, name));
             }
         }
     }

@@ -211,7 +211,9 @@ namespace Sagede.ApplicationServer.OfficeLine
 {
     public class ServiceContext
     {
-        public static ServiceContext Current { get; set; }
+        // The context of the request being served: each thread sees the service it initialized.
+        [ThreadStatic] private static ServiceContext current;
+        public static ServiceContext Current { get => current; set => current = value; }
         public Mandant Mandant { get; set; }
     }
 

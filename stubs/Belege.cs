@@ -48,8 +48,8 @@ namespace Sagede.OfficeLine.Data.Entities
         public string Name { get; set; }
         public object Value { get; set; }
 
-        internal static List<UserDefinedField> ForTable(AdoNetConnection connection, string table)
-            => RowMapper.Columns(connection, table).Where(c => c.StartsWith("USER_", StringComparison.OrdinalIgnoreCase))
+        internal static List<UserDefinedField> ForColumns(List<string> columns)
+            => columns.Where(c => c.StartsWith("USER_", StringComparison.OrdinalIgnoreCase))
                 .Select(c => new UserDefinedField { Name = c }).ToList();
     }
 
@@ -196,14 +196,19 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
     public class Beleg : IDisposable
     {
         private readonly AdoNetConnection _connection;
+        private readonly List<string> _columns;
 
         public Beleg(Mandant mandant, Erfassungsart erfassungsart, bool interaktiv)
         {
             Mandant = mandant;
             Erfassungsart = erfassungsart;
             _connection = mandant.MainDevice.ConnectionAdoNet;
-            UserProperties = UserDefinedField.ForTable(_connection, Table);
+            _columns = RowMapper.Columns(_connection, Table);
+            LineColumns = RowMapper.Columns(_connection, Table + "Positionen");
+            UserProperties = UserDefinedField.ForColumns(_columns);
         }
+
+        internal List<string> LineColumns { get; }
 
         internal Mandant Mandant { get; }
         internal string Table => BelegeTable.get_Belege(Erfassungsart, false);
@@ -336,8 +341,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
                 if (VorgangsHandle == 0) VorgangsHandle = Mandant.MainDevice.GetTan("KHKVorgaenge", Mandant.Id);
             }
             Speicherstatus = Speichermode;
-            var columns = RowMapper.Columns(_connection, Table);
-            var values = RowMapper.Read(this, columns, UserProperties);
+            var values = RowMapper.Read(this, _columns, UserProperties);
             values["Mandant"] = Mandant.Id;
             values["VorgangID"] = VorgangsHandle;
             values.Remove("BelID");
@@ -352,10 +356,9 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
                 RowMapper.Insert(_connection, Table, values);
                 _connection.Execute($"DELETE FROM {Table}Positionen WHERE BelID = @b", ("@b", Handle));
             }
-            var lineColumns = RowMapper.Columns(_connection, Table + "Positionen");
             foreach (var position in Positionen)
             {
-                position.Handle = RowMapper.Insert(_connection, Table + "Positionen", position.ToRow(lineColumns));
+                position.Handle = RowMapper.Insert(_connection, Table + "Positionen", position.ToRow(LineColumns));
             }
             return true;
         }
@@ -371,7 +374,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
         public BelegPosition(Beleg parent)
         {
             Parent = parent;
-            UserProperties = UserDefinedField.ForTable(parent.Mandant.MainDevice.ConnectionAdoNet, parent.Table + "Positionen");
+            UserProperties = UserDefinedField.ForColumns(parent.LineColumns);
         }
 
         public Beleg Parent { get; }

@@ -126,5 +126,11 @@ namespace LordeTix.Tests
             Assert.Equal("22", parameters["X"]);
             Assert.Equal(string.Empty, parameters["Leer"]);
         }
+
+        [Fact]
+        public void Csv_keeps_a_field_for_each_leading_empty_item()
+        {
+            Assert.Equal(",,c", new[] { "", "", "c" }.MakeCSV());
+        }
     }
 }

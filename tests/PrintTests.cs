@@ -53,10 +53,11 @@ namespace LordeTix.Tests
         {
             using (var host = HostWithDocument())
             {
-                var result = Call(host, PrintRequest("SageAPIFunction.Belegdruck", $"BelID:=1;VK:=ja;Preview:=ja;Directory:={host.Folder}"));
+                var result = Call(host, PrintRequest("SageAPIFunction.Belegdruck", $"BelID:=1;VK:=ja;Preview:=ja;Print:=ja;Printer:=Buero;Directory:={host.Folder}"));
 
                 string file = (string)result.Data["APIResult"];
                 Assert.Equal("Lieferschein_2026-17.pdf", Path.GetFileName(file.Replace('\\', '/')));
+                Assert.Contains("Bericht: VKLieferschein.rpt", TakeSpooled("Buero", "Lieferschein_2026-17.pdf"));
                 string pdf = Pdf(file);
                 Assert.Contains("Bericht: VKLieferschein.rpt", pdf);
                 Assert.Contains("BelegHandle \\(Integer\\) = 1", pdf);
@@ -89,12 +90,12 @@ namespace LordeTix.Tests
                 File.WriteAllText(config, @"<Beleggenerator><Belege Tabelle=""ImportKopf""><Feld Ziel=""Belegkennzeichen"" Standard=""VLS""/><Feld Ziel=""A0Konto"" Quelle=""Kunde""/><Feld Quelle=""Nr""/></Belege>
                     <Positionen Tabelle=""ImportPos""><Feld Quelle=""KopfNr"" Referenz=""Nr""/><Feld Ziel=""Artikelnummer"" Quelle=""Artikel""/><Feld Ziel=""Menge"" Quelle=""Menge""/></Positionen></Beleggenerator>");
                 string name = Guid.NewGuid().ToString("N") + ".pdf";
-                var result = Call(host, PrintRequest("SageAPIFunction.Beleggenerierung", $"ConfigFile:={config};Print:=ja;Filename:={name};Directory:={host.Folder}"));
+                var result = Call(host, PrintRequest("SageAPIFunction.Beleggenerierung", $"ConfigFile:={config};Print:=ja;Printer:=Buero;Filename:={name};Directory:={host.Folder}"));
 
                 Assert.True(result.Status == DataActionStatus.Succeeded, result.Message);
                 Assert.Equal("2|D20000", host.Rows("SELECT BelID, A0Konto FROM KHKVKBelege WHERE BelID = 2"));
                 Assert.Null(result.Data["APIResult"]);
-                Assert.Contains("BelegHandle \\(Integer\\) = 2", TakeSpooled(null, name));
+                Assert.Contains("BelegHandle \\(Integer\\) = 2", TakeSpooled("Buero", name));
             }
         }
 
@@ -160,13 +161,14 @@ namespace LordeTix.Tests
         {
             using (var host = HostWithDocument())
             {
-                var request = BatchRequest("LordeTix.Beleggenerator", BatchConfig, $"Preview:=ja;Directory:={host.Folder}");
+                var request = BatchRequest("LordeTix.Beleggenerator", BatchConfig, $"Preview:=ja;Print:=ja;Printer:=Buero;Directory:={host.Folder}");
                 ((DataContainerSet)request.Children["Variables"]).Add(new DataContainer { ["Name"] = "AuthToken", ["Value"] = Token });
                 var result = host.Service<BatchpadDataService>().Create(new DataActionRequest<DataContainer> { Data = request });
 
                 string pdf = ResultVariable(result.Data, "GeneriertesPDF");
                 Assert.EndsWith("VLS_2026-18.pdf\"", pdf);
                 Assert.Contains("BelegHandle \\(Integer\\) = 2", Pdf(pdf.Trim('"').Replace(@"\\", @"\")));
+                Assert.Contains("BelegHandle \\(Integer\\) = 2", TakeSpooled("Buero", "VLS_2026-18.pdf"));
             }
         }
 
@@ -176,13 +178,13 @@ namespace LordeTix.Tests
             using (var host = HostWithDocument())
             {
                 string name = Guid.NewGuid().ToString("N") + ".pdf";
-                var record = PrintRequest(null, $"BelID:=1;VK:=ja;Preview:=false;Filename:={name};Directory:={host.Folder}");
+                var record = PrintRequest(null, $"BelID:=1;VK:=ja;Preview:=false;Printer:=Buero;Filename:={name};Directory:={host.Folder}");
                 var parameters = new NamedParameters { new NamedParameter("_FunctionName", "SageAPIFunction.Belegdruck") };
                 host.RunMacro(new MacroSageAPI(), parameters, record, out bool cancel, out string message);
 
                 Assert.False(cancel, message);
                 Assert.Contains("Bericht: VKLieferschein.rpt", Pdf((string)record["APIResult"]));
-                Assert.Contains("Bericht: VKLieferschein.rpt", TakeSpooled(null, name));
+                Assert.Contains("Bericht: VKLieferschein.rpt", TakeSpooled("Buero", name));
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -52,13 +53,20 @@ namespace LordeTix.Tests
         {
             using (var host = HostWithNotes())
             {
-                var result = Call(host, Request("SageAPI.Update", "Table:=Notiz;KeyFields:=Kto;IgnoreFields:=Datum", ("Kto", "\"D20000\""), ("Text", "\"neu\""), ("Datum", "\"2026-01-01\"")));
+                var result = Call(host, Request("SageAPI.Update", "Table:=\"Notiz\";KeyFields:=\"Kto\";IgnoreFields:=Datum", ("Kto", "\"D20000\""), ("Text", "\"neu\""), ("Datum", "\"2026-01-01\"")));
                 Assert.True(result.Status == DataActionStatus.Succeeded, result.Message);
                 Assert.Equal("D10000|alt|;D20000|neu|", host.Rows("SELECT Kto, Text, TAN FROM Notiz ORDER BY ID"));
 
                 // UpdateFields restricts the written fields.
                 Call(host, Request("SageAPI.Update", "Table:=Notiz;KeyFields:=Kto;UpdateFields:=Datum", ("Kto", "\"D10000\""), ("Text", "\"x\""), ("Datum", "\"2026-02-02\"")));
                 Assert.Equal("D10000|alt|2026-02-02;D20000|neu|", host.Rows("SELECT Kto, Text, Datum FROM Notiz ORDER BY ID"));
+
+                // A null value writes NULL.
+                using (var context = new Context(host.Mandant))
+                {
+                    new DBHelper(context).Update("Notiz", new List<string> { "Kto" }, null, null, new Dictionary<string, object> { ["Kto"] = "D10000", ["Datum"] = null });
+                }
+                Assert.Equal("1", host.Rows("SELECT COUNT(*) FROM Notiz WHERE Datum IS NULL AND Kto = 'D10000'"));
             }
         }
 
@@ -215,6 +223,12 @@ namespace LordeTix.Tests
                 var result = Download(host, file);
                 Assert.True(result.Status == DataActionStatus.Succeeded, result.Message);
                 Assert.Equal("Inhalt", Encoding.UTF8.GetString(Convert.FromBase64String((string)result.Data["BlobData"])));
+
+                // A name without a folder lands in the blob folder, by default the temp folder.
+                string bare = Guid.NewGuid().ToString("N") + ".txt";
+                Assert.Equal(DataActionStatus.Succeeded, Upload(host, bare, new byte[1]).Status);
+                Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), bare)));
+                File.Delete(Path.Combine(Path.GetTempPath(), bare));
             }
         }
 
@@ -244,6 +258,13 @@ namespace LordeTix.Tests
             {
                 Assert.Equal(DataActionStatus.ValidationFailed, Upload(host, "", new byte[1]).Status);
                 Assert.Equal(DataActionStatus.NotFound, Download(host, Path.Combine(host.Folder, "fehlt.txt")).Status);
+
+                // Files outside the blob folder are neither written nor read.
+                string program = typeof(ServiceTests).Assembly.Location;
+                string beside = Path.Combine(Path.GetDirectoryName(program), Guid.NewGuid().ToString("N") + ".txt");
+                Assert.Equal(DataActionStatus.ValidationFailed, Upload(host, beside, new byte[1]).Status);
+                Assert.False(File.Exists(beside));
+                Assert.Equal(DataActionStatus.NotFound, Download(host, program).Status);
             }
         }
 
@@ -255,7 +276,9 @@ namespace LordeTix.Tests
                 string file = Path.Combine(host.Folder, "a.txt");
                 Assert.Equal(file.CleanPath(), Download(host, file + "|-1").Data["FileName"]);
                 File.WriteAllText(file, "x");
-                Assert.Matches(@"^a_\d{14}\.txt$", (string)Download(host, file + "|-1").Data["FileName"]);
+                string free = (string)Download(host, file + "|-1").Data["FileName"];
+                Assert.Matches(@"\\a_\d{14}\.txt$", free);
+                Assert.StartsWith(host.Folder.CleanPath(), free);
             }
         }
 

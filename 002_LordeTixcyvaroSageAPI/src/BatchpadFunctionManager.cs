@@ -79,14 +79,14 @@ namespace LordeTix.cyvaro.SageAPI
                                 if (printSuccess && printResult != null)
                                 {
                                     // The preview hands back the path of the first report file;
-                                    // printing sends all produced files.
+                                    // printing sends all produced files to the given printer.
                                     if (preview && printResult.Count > 0)
                                     {
                                         item.SetResultVariableValue("GeneriertesPDF", printResult[0]);
                                     }
                                     if (print)
                                     {
-                                        printHelper.PrintPDF(printResult, null);
+                                        printHelper.PrintPDF(printResult, printer);
                                     }
                                 }
                             }

@@ -18,6 +18,18 @@ namespace LordeTix.cyvaro.SageAPI
 		private const string KeyField1 = "FileName";
 		private const string IsTemporarySavedTag = "IsTemporarySaved";
 
+		/// <summary>
+		/// Files are read and written only inside the blob folder: the setting LORDETIX_BLOB_FOLDER, else the
+		/// temp folder, where the plug-in's exports lie. A name without a folder lies in the blob folder itself.
+		/// Gives the full path, or null for a path outside the folder.
+		/// </summary>
+		private static string BlobPath(string fileName)
+		{
+			string folder = Path.GetFullPath(Environment.GetEnvironmentVariable("LORDETIX_BLOB_FOLDER") ?? Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			string path = Path.GetFullPath(Path.Combine(folder, fileName));
+			return path.StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? path : null;
+		}
+
 		public override void PrepareMetadata(DataObjectBase rawMetadata)
 		{
 			var ds = rawMetadata as DataStructure;
@@ -82,14 +94,20 @@ namespace LordeTix.cyvaro.SageAPI
 
 					// Load entity
 					strFileName = StaticConvert.CleanPath(strFileName);
+					var strPath = BlobPath(strFileName);
+					if (strPath == null)
+					{
+						TraceLog.LogVerbose("File " + strFileName + " outside the blob folder");
+						return DataActionResult.NotFound();
+					}
 					if (maxSize < 0)
 					{
 						// check if file exist
 						TraceLog.LogVerbose("BlobDataService check existing FileName " + strFileName);
-						if (File.Exists(strFileName))
+						if (File.Exists(strPath))
 						{
     						TraceLog.LogVerbose("File " + strFileName + " exists");
-							strFileName = $"{Path.GetFileNameWithoutExtension(strFileName)}_{DateTime.Now:yyyyMMddHHmmss}{Path.GetExtension(strFileName)}";
+							strFileName = StaticConvert.CleanPath(Path.Combine(Path.GetDirectoryName(strFileName), $"{Path.GetFileNameWithoutExtension(strFileName)}_{DateTime.Now:yyyyMMddHHmmss}{Path.GetExtension(strFileName)}"));
 						}
 						else
 						{
@@ -110,13 +128,13 @@ namespace LordeTix.cyvaro.SageAPI
 					else
 						{
     					TraceLog.LogVerbose("BlobDataService load FileName " + strFileName);
-						if (!File.Exists(strFileName))
+						if (!File.Exists(strPath))
 						{
 						    TraceLog.LogVerbose("File " + strFileName + " not found!");
 						    return DataActionResult.NotFound();
 						}
 	
-						var bytes = File.ReadAllBytes(strFileName);
+						var bytes = File.ReadAllBytes(strPath);
 	
 						if (bytes != null && bytes.Length > 0)
 						{
@@ -183,6 +201,12 @@ namespace LordeTix.cyvaro.SageAPI
 					TraceLog.LogVerbose("Kein FileName angegeben");
 					return DataActionResult.ValidationFailed("Missing FileName", KeyField1, string.Empty);
 				}
+				var strPath = BlobPath(strFileName);
+				if (strPath == null)
+				{
+					TraceLog.LogVerbose("FileName " + strFileName + " outside the blob folder");
+					return DataActionResult.ValidationFailed("FileName outside the blob folder", KeyField1, strFileName);
+				}
 				if (string.IsNullOrEmpty(dc.BlobData))
 				{
 					TraceLog.LogVerbose("Keine Daten");
@@ -191,12 +215,12 @@ namespace LordeTix.cyvaro.SageAPI
 
 				var bytes = Convert.FromBase64String(dc.BlobData);
 				TraceLog.LogVerbose("{0} Bytes", bytes.Length);
-				if (File.Exists(strFileName))
+				if (File.Exists(strPath))
 				{
 					TraceLog.LogVerbose("File " + strFileName + " exists");
 				}
-				Directory.CreateDirectory(Path.GetDirectoryName(strFileName));
-				File.WriteAllBytes(strFileName, bytes);
+				Directory.CreateDirectory(Path.GetDirectoryName(strPath));
+				File.WriteAllBytes(strPath, bytes);
 				// clean binary data for confirm response
 				dc.BlobData = string.Empty;
 				TraceLog.LogVerbose("{0} Bytes written in File {1}", bytes.Length, strFileName);

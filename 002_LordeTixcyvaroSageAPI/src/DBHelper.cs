@@ -17,7 +17,7 @@ namespace LordeTix.cyvaro.SageAPI
                 parameterName = "@" + parameterName;
             }
             p.ParameterName = parameterName;
-            p.Value = value;
+            p.Value = value ?? DBNull.Value;
             if (isOutput)
             {
                 p.Direction = System.Data.ParameterDirection.Output;

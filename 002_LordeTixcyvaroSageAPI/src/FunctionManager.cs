@@ -118,7 +118,7 @@ namespace LordeTix.cyvaro.SageAPI
 
                                 if (print)
                                 {
-                                    helper.PrintPDF(generatedFiles);
+                                    helper.PrintPDF(generatedFiles, printer);
                                 }
                             }
                             TraceLog.LogVerbose($"Macro Function erfolgreich {printed} erzeugte Reportdateien {generatedFiles.MakeCSV()}");
@@ -159,7 +159,7 @@ namespace LordeTix.cyvaro.SageAPI
 
                                     if (print)
                                     {
-                                        helper.PrintPDF(generatedFiles);
+                                        helper.PrintPDF(generatedFiles, printer);
                                     }
                                 }
                             }

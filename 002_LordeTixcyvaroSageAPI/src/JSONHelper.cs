@@ -98,7 +98,7 @@ namespace LordeTix.cyvaro.SageAPI
                      }
                      else if (dt.Columns[key].DataType == typeof(DateTime) && d[key] is string)
                      {
-                        dr[key] = DateTime.ParseExact(d[key].ToString(), "o", CultureInfo.InvariantCulture);
+                        dr[key] = DateTime.ParseExact(d[key].ToString(), "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                      }
                      else if (dt.Columns[key].DataType == typeof(byte[]) && d[key] is string)
                      {

@@ -180,7 +180,7 @@ namespace LordeTix.cyvaro.SageAPI
                                 // printer only when Preview is explicitly false.
                                 if (!(preview ?? true))
                                 {
-                                    _printer.PrintPDF(aFiles);
+                                    _printer.PrintPDF(aFiles, printername);
                                 }
                             }
                             TraceLog.LogVerbose($"Macro erfolgreich {ok} erzeugte Reportdateien {aFiles.MakeCSV(Environment.NewLine)}");

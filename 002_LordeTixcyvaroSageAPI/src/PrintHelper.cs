@@ -158,7 +158,7 @@ namespace LordeTix.cyvaro.SageAPI
                 string msg = $"PDF-Export fehlgeschlagen für {fullExportPath}";
                 TraceLog.LogVerbose(msg);
                 Context.ErrorMessage = msg;
-                result = result;
+                result = false;
             }
             return result;
         }
@@ -276,6 +276,7 @@ namespace LordeTix.cyvaro.SageAPI
                     _viewModel.Dispose();
                     _viewModel = null;
                 }
+                _securePassword?.Dispose();
                 _disposed = true;
             }
         }

@@ -1231,10 +1231,10 @@ namespace LordeTix.cyvaro.SageAPI
 
 		/// <summary>
 		/// A name starts with a letter, umlaut or ß. The value is one of: up to two characters
-		/// without quotes or ';', longer unquoted text, or a quoted text, which may contain ';'.
+		/// without quotes or ';', longer unquoted text, or a quoted text up to its closing quote, which may contain ';'.
 		/// Each pair ends at ';' or at the end of the text.
 		/// </summary>
-		private static Regex _parameterMatcher = new Regex("([a-zA-ZäöüÄÖÜß][a-zA-Z0-9_äöüÄÖÜß]*):=([^\"';]{0,2}|[^\"';][^;]*[^\"';]|\".*\"|'.*')(;|$)");
+		private static Regex _parameterMatcher = new Regex("([a-zA-ZäöüÄÖÜß][a-zA-Z0-9_äöüÄÖÜß]*):=([^\"';]{0,2}|[^\"';][^;]*[^\"';]|\"[^\"]*\"|'[^']*')(;|$)");
 		public static string ExtractParameter(string expression, string arg, string defaultValue = "")
 		{
 			// An empty expression or name gives "", not defaultValue. defaultValue is returned
@@ -1244,12 +1244,21 @@ namespace LordeTix.cyvaro.SageAPI
 				return String.Empty;
 			}
 			int pos = expression.IndexOf(arg + ":=");
+			// The name must not be the end of a longer name, so "Table" does not match "XTable:=".
+			while (pos > 0 && (char.IsLetterOrDigit(expression[pos - 1]) || expression[pos - 1] == '_'))
+			{
+				pos = expression.IndexOf(arg + ":=", pos + 1);
+			}
 			if (pos >= 0)
 			{
 				pos += arg.Length + 2;
 				int count = 0;
-				// The value runs to the next ';' or to the end, and the quotes are removed after
-				// that.
+				// A quoted value first runs to its closing quote. The value runs to the next ';' or
+				// to the end, and the quotes are removed after that.
+				if (pos < expression.Length && (expression[pos] == '"' || expression[pos] == '\''))
+				{
+					count = Math.Max(0, expression.IndexOf(expression[pos], pos + 1) - pos);
+				}
 				while (pos + count < expression.Length && expression[pos + count] != ';')
 				{
 					count++;

@@ -246,16 +246,18 @@ namespace LordeTix.cyvaro.SageAPI
                 return string.Empty;
             }
             StringBuilder b = new StringBuilder();
+            bool first = true;
             foreach (string s in strings)
             {
                 if (skipEmpty && string.IsNullOrEmpty(s))
                 {
                     continue;
                 }
-                if (b.Length > 0)
+                if (!first)
                 {
                     b.Append(separator);
                 }
+                first = false;
                 // bracketClose falls back to bracketOpen only when it is null. An explicitly empty
                 // bracketClose means no closing bracket is written.
                 if (bracketOpen != null && bracketClose == null)

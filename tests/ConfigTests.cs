@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Xml.Linq;
@@ -131,6 +132,13 @@ namespace LordeTix.Tests
         public void Csv_keeps_a_field_for_each_leading_empty_item()
         {
             Assert.Equal(",,c", new[] { "", "", "c" }.MakeCSV());
+        }
+
+        [Fact]
+        public void Calendar_weeks_follow_the_european_rule_at_the_turn_of_the_year()
+        {
+            Assert.Equal(1, Converter.Kalenderwoche(new DateTime(2024, 12, 30)));
+            Assert.Equal(53, Converter.Kalenderwoche(new DateTime(2027, 1, 1)));
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Data;
+using System.IO;
 using LordeTix.Beleggenerator;
 using Sagede.Core.Data;
 using Sagede.Shared.RealTimeData.Common;
@@ -103,6 +105,7 @@ namespace LordeTix.Tests
                 Assert.Equal("2", result.TryGetItem("_AnzahlBelege").Value);
                 Assert.Equal("1;2", result.TryGetItem("_GenerierteBelID").Value);
                 Assert.Equal("1;2", result.TryGetItem("_GenerierteBelegnummer").Value);
+                Assert.Equal(result.TryGetItem("_GenerierteBelID").DataType, result.TryGetItem("_GenerierteBelegnummer").DataType);
                 Assert.Equal("1|M1;2|M1", host.Rows("SELECT BelID, Info FROM ImportKopf ORDER BY Nr"));
             }
         }
@@ -119,6 +122,16 @@ namespace LordeTix.Tests
                 host.RunMacro(new BeleggeneratorMacro(), new NamedParameters { new NamedParameter("_Parameter1", Config("")) }, null, out cancel, out message);
                 Assert.True(cancel);
                 Assert.Equal("Konto D99999 nicht gefunden", message);
+            }
+        }
+
+        [Fact]
+        public void A_config_that_is_not_xml_or_cannot_be_read_fails()
+        {
+            using (var host = new TestHost())
+            {
+                Assert.Contains("Beleggenerator", Generate(host, "<Beleggenerator><Belege>", false).Context.ErrorMessage);
+                Assert.Contains("fehlt.xml", Generate(host, Path.Combine(host.Folder, "fehlt.xml"), false).Context.ErrorMessage);
             }
         }
 

@@ -51,7 +51,15 @@ namespace LordeTix.Beleggenerator
             // as a file path. config must not be null, because Trim is called on it.
             if (config.Trim().StartsWith("<"))
             {
-                config2 = XDocument.Parse(config);
+                // Text that is not well-formed XML leaves config2 null, with the parser's text as the error.
+                try
+                {
+                    config2 = XDocument.Parse(config);
+                }
+                catch (System.Xml.XmlException ex)
+                {
+                    Context.ErrorMessage = ex.Message;
+                }
                 if (config2 == null)
                 {
                     TraceLog.LogError("Üngülltiges XML " + config);
@@ -67,7 +75,15 @@ namespace LordeTix.Beleggenerator
                     config = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), config);
                 }
 
-                config2 = XDocument.Load(config);
+                // A file that is missing or cannot be read leaves config2 null, with the reason as the error.
+                try
+                {
+                    config2 = XDocument.Load(config);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    Context.ErrorMessage = ex.Message;
+                }
                 if (config2 == null)
                 {
                     TraceLog.LogError("ConfigDatei '" + config + "' nicht gefunden!");

@@ -589,7 +589,7 @@ namespace LordeTix.Beleggenerator
             else
             {
                 //belegObjekt initalisieren
-                if (!sageBeleg.Initialize(belegKopf.Belegkennzeichen, Converter.AsDate(belegKopf.Belegdatum), (short)Mandant.PeriodenManager.Perioden.Date2Periode(DateTime.Today).Jahr))
+                if (!sageBeleg.Initialize(belegKopf.Belegkennzeichen, Converter.AsDate(belegKopf.Belegdatum), (short)Mandant.PeriodenManager.Perioden.Date2Periode(Converter.AsDate(belegKopf.Belegdatum)).Jahr))
                 {
                     TraceLog.LogError("Fehler Belegobjekt initialisieren: {0}", sageBeleg.Errors.GetDescriptionSummary());
                     Context.ErrorMessage = sageBeleg.Errors.GetDescriptionSummary();
@@ -1091,7 +1091,7 @@ namespace LordeTix.Beleggenerator
                         object value = row.GetValue(field, property.PropertyType);
                         if (!Converter.IsDBNull(value))
                         {
-                            if (MyConstants.RTF_Fields.Contains(property.Name) && property.PropertyType == typeof(string))
+                            if (property.PropertyType == typeof(string))
                             {
                                 SetText(sageBelegPosition, property, value, field);
                             }
@@ -1507,7 +1507,7 @@ namespace LordeTix.Beleggenerator
             string myRtf = null;
             string originalText = Converter.AsString(property.GetValue(targetObj));
 
-            RichTextBox myRtb = new RichTextBox();
+            using RichTextBox myRtb = new RichTextBox();
             if (string.IsNullOrEmpty(originalRTF))
             {
                 myRtb.Rtf = ConversionHelper.PlainTextToRtf(string.Empty);

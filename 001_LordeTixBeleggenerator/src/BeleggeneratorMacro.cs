@@ -95,7 +95,7 @@ namespace LordeTix.Beleggenerator
                             }
                             else
                             {
-                                parameters.Add(new NamedParameter("_GenerierteBelegnummer", string.Join(";", bg.GenerierteBelegnummern), DataTypeSimple.Date, true));
+                                parameters.Add(new NamedParameter("_GenerierteBelegnummer", string.Join(";", bg.GenerierteBelegnummern), DataTypeSimple.Text, true));
                             }
                         }
                     }

@@ -219,7 +219,7 @@ namespace LordeTix.cyvaro.SageAPI
 
         public T GetVariableFromJSON<T>(string name)
 {
-    return StaticConvert.FromJSONString<T>(GetVariable(name)?.Value is string value ? JSONHelper.Decrypt(value) : null);
+    return StaticConvert.FromJSONString<T>(GetVariable(name)?.Value);
 }
 
         // Ergebnis-Variablen

@@ -276,7 +276,6 @@ namespace LordeTix.cyvaro.SageAPI
                     _viewModel.Dispose();
                     _viewModel = null;
                 }
-                _securePassword?.Dispose();
                 _disposed = true;
             }
         }

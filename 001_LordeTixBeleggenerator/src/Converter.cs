@@ -535,8 +535,7 @@ namespace LordeTix.Beleggenerator
             // are fixed here. A 1 January that falls on Friday to Sunday gets the number of the
             // previous year's last week, 52 or 53. Monday to Wednesday count as the Thursday of
             // their week, so a late-December Monday whose week belongs to the next year gets 1.
-            DayOfWeek tag = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetDayOfWeek(datum);
-            if (tag >= DayOfWeek.Monday && tag <= DayOfWeek.Wednesday)
+            if (datum.DayOfWeek >= DayOfWeek.Monday && datum.DayOfWeek <= DayOfWeek.Wednesday)
             {
                 datum = datum.AddDays(3);
             }

@@ -46,21 +46,21 @@ namespace LordeTix.Beleggenerator
 
             var m = new BelegGeneratorManager(base.Context, Variables, SageParameters);
 
-            XDocument config2 = null;
+            XDocument configDocument = null;
             // After trimming, text that starts with "<" is treated as inline XML and anything else
             // as a file path. config must not be null, because Trim is called on it.
             if (config.Trim().StartsWith("<"))
             {
-                // Text that is not well-formed XML leaves config2 null, with the parser's text as the error.
+                // Text that is not well-formed XML leaves configDocument null, with the parser's text as the error.
                 try
                 {
-                    config2 = XDocument.Parse(config);
+                    configDocument = XDocument.Parse(config);
                 }
                 catch (System.Xml.XmlException ex)
                 {
                     Context.ErrorMessage = ex.Message;
                 }
-                if (config2 == null)
+                if (configDocument == null)
                 {
                     TraceLog.LogError("Üngülltiges XML " + config);
                     return false;
@@ -75,16 +75,16 @@ namespace LordeTix.Beleggenerator
                     config = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), config);
                 }
 
-                // A file that is missing or cannot be read leaves config2 null, with the reason as the error.
+                // A file that is missing or cannot be read leaves configDocument null, with the reason as the error.
                 try
                 {
-                    config2 = XDocument.Load(config);
+                    configDocument = XDocument.Load(config);
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     Context.ErrorMessage = ex.Message;
                 }
-                if (config2 == null)
+                if (configDocument == null)
                 {
                     TraceLog.LogError("ConfigDatei '" + config + "' nicht gefunden!");
                     return false;
@@ -92,7 +92,7 @@ namespace LordeTix.Beleggenerator
             }
 
             // The second argument tells the manager whether a line table was supplied.
-            if (!m.Init(config2, tablePositionen != null))
+            if (!m.Init(configDocument, tablePositionen != null))
             {
                 return false;
             }

@@ -824,9 +824,9 @@ namespace LordeTix.Beleggenerator
 
                 // Positionstyp ermitteln
                 Positionstyp posTyp = Positionstyp.KeinArtikeltext;
-                if (row.Postionstyp != null)
+                if (row.Positionstyp != null)
                 {
-                    posTyp = (Positionstyp)row.Postionstyp.Value;
+                    posTyp = (Positionstyp)row.Positionstyp.Value;
                 }
                 sageBelegPosition.Initialize(posTyp);
 

@@ -123,25 +123,25 @@ namespace LordeTix.Beleggenerator
             // Erfassungsart decides sales or purchase, case-insensitively. "E…" means purchase,
             // "V…" means sales, numeric 4000 means sales and 4100 means purchase. Any other value
             // leaves the direction open.
-            var erfassungsart1 = Converter.AsString(HeadRow.GetValueObject("Erfassungsart", true)).ToUpper();
-            if (!string.IsNullOrEmpty(erfassungsart1))
+            var erfassungsart = Converter.AsString(HeadRow.GetValueObject("Erfassungsart", true)).ToUpper();
+            if (!string.IsNullOrEmpty(erfassungsart))
             {
-                if (erfassungsart1.StartsWith("E"))
+                if (erfassungsart.StartsWith("E"))
                 {
                     isVK = false;
                 }
-                else if (erfassungsart1.StartsWith("V"))
+                else if (erfassungsart.StartsWith("V"))
                 {
                     isVK = true;
                 }
                 else
                 {
-                    var erfassungsart2 = Converter.AsInteger(erfassungsart1);
-                    if (erfassungsart2 == 4000)
+                    var erfassungsartNummer = Converter.AsInteger(erfassungsart);
+                    if (erfassungsartNummer == 4000)
                     {
                         isVK = true;
                     }
-                    else if (erfassungsart2 == 4100)
+                    else if (erfassungsartNummer == 4100)
                     {
                         isVK = false;
                     }

@@ -42,9 +42,9 @@ namespace LordeTix.Beleggenerator
         public string Artikelmemo { get; private set; }
 
         /// <summary>
-        /// Postionstyp
+        /// Positionstyp
         /// </summary>
-        public int? Postionstyp { get; private set; }
+        public int? Positionstyp { get; private set; }
 
         /// <summary>
         /// Menge
@@ -136,35 +136,35 @@ namespace LordeTix.Beleggenerator
                     s = s.ToLower();
                     if (s.StartsWith("artikel"))
                     {
-                        this.Postionstyp = 1;
+                        this.Positionstyp = 1;
                     }
                     else if (s.StartsWith("text"))
                     {
-                        this.Postionstyp = 3;
+                        this.Positionstyp = 3;
                     }
                     else if (s.StartsWith("alternativ"))
                     {
-                        this.Postionstyp = 4;
+                        this.Positionstyp = 4;
                     }
                     else if (s.StartsWith("optional"))
                     {
-                        this.Postionstyp = 7;
+                        this.Positionstyp = 7;
                     }
                     else if (Converter.AsIntegerOrNull(p).GetValueOrDefault() > 0)
                     {
-                        this.Postionstyp = Converter.AsIntegerOrNull(p);
+                        this.Positionstyp = Converter.AsIntegerOrNull(p);
                     }
                     else if (s == "0")
                     {
-                        this.Postionstyp = 0;
+                        this.Positionstyp = 0;
                     }
                 }
 
                 // Non-string values, and strings that match none of the cases, fall back to plain
                 // numeric conversion and can end up null.
-                if (!this.Postionstyp.HasValue)
+                if (!this.Positionstyp.HasValue)
                 {
-                    this.Postionstyp = Converter.AsIntegerOrNull(p);
+                    this.Positionstyp = Converter.AsIntegerOrNull(p);
                 }
             }
 

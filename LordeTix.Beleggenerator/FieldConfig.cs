@@ -103,7 +103,7 @@ namespace LordeTix.Beleggenerator
             IsUserFeld = ObjectProperty.AsString().StartsWith("user_");
             // User fields and excluded names are not mapped to object properties even when a
             // target is given.
-            IsObjectMapping = !IsUserFeld && !String.IsNullOrEmpty(ObjectProperty) && !MyConstants.Exlcude_Fields.Contains(ObjectProperty);
+            IsObjectMapping = !IsUserFeld && !String.IsNullOrEmpty(ObjectProperty) && !MyConstants.Exclude_Fields.Contains(ObjectProperty);
             HasBelegFeld = !String.IsNullOrEmpty(BelegFeld);
             // Sorting needs both a number and a source field; Sortierung="2" without TabellenFeld
             // is not an order field.

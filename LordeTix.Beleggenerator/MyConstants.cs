@@ -7,7 +7,7 @@ namespace LordeTix.Beleggenerator
     /// <summary>
     /// Holds the element names of the configuration XML and the field names used for documents and
     /// positions. The XML strings are German and differ from the constant names, so XML_Command is
-    /// written as "Abfrage" in the file. Exlcude_Fields stores lowercase names in a HashSet with
+    /// written as "Abfrage" in the file. Exclude_Fields stores lowercase names in a HashSet with
     /// the default comparer, so a lookup only finds a name when the caller lowercases the key as
     /// well. The set can refer to constants declared further down because const values are fixed at
     /// compile time. If those constants were turned into static readonly fields, they would still
@@ -164,7 +164,7 @@ namespace LordeTix.Beleggenerator
         /// Liste der standard-Felder der Tabellen
         /// </summary>
 
-        public static readonly HashSet<string> Exlcude_Fields = new HashSet<string>(new string[]{
+        public static readonly HashSet<string> Exclude_Fields = new HashSet<string>(new string[]{
             Field_Handle.ToLower(),
             Field_Erfassungsart.ToLower(),
             Field_Belegkennzeichen.ToLower(),

@@ -24,7 +24,7 @@ namespace LordeTix.cyvaro.SageAPI
         public bool Execute(BatchpadPluginItem item, out bool resultValid, ref string resultMessage)
         {
             resultValid = false;
-            if (!MyConstants.Bachtpad_Functions_Execute.Contains(item.Service))
+            if (!MyConstants.Batchpad_Functions_Execute.Contains(item.Service))
             {
                 return false;
             }

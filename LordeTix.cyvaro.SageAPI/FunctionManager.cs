@@ -43,18 +43,18 @@ namespace LordeTix.cyvaro.SageAPI
                         TraceLog.LogVerbose($"Tabelle {Tabelle}");
                         string autoIDField = item.GetParameter("AutoIDField");
                         TraceLog.LogVerbose($"AutoIDField {autoIDField}");
-                        string tabField = item.GetParameter("TanField");
-                        TraceLog.LogVerbose($"TanField {tabField}");
+                        string tanField = item.GetParameter("TanField");
+                        TraceLog.LogVerbose($"TanField {tanField}");
                         List<string> fields = item.GetParameterList("InsertFields");
                         TraceLog.LogVerbose($"Fields {item.GetParameter("InsertFields")}");
                         List<string> ignoreFields = item.GetParameterList("IgnoreFields");
                         TraceLog.LogVerbose($"ignoreFields {item.GetParameter("IgnoreFields")}");
-                        new DBHelper(Context).Insert(Tabelle, ref autoIDField, ref tabField, fields, ignoreFields, item.GetFelderFromJSON(true), out int? newID, out int? newTab);
+                        new DBHelper(Context).Insert(Tabelle, ref autoIDField, ref tanField, fields, ignoreFields, item.GetFelderFromJSON(true), out int? newID, out int? newTan);
                         if( newID != null )
                             item.SetVariableValueJSON(autoIDField, newID);
-                        if (newTab != null)
-                            item.SetVariableValueJSON(tabField, newTab);
-                        TraceLog.LogVerbose($"Macro erfolgreich Insert Tabelle {Tabelle} AutoID {newID} Tan {newTab}");
+                        if (newTan != null)
+                            item.SetVariableValueJSON(tanField, newTan);
+                        TraceLog.LogVerbose($"Macro erfolgreich Insert Tabelle {Tabelle} AutoID {newID} Tan {newTan}");
                     }
                     break;
 

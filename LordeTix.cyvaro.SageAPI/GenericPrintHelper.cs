@@ -48,12 +48,12 @@ namespace LordeTix.cyvaro.SageAPI
 
         private void GetReportNamedParameter()
         {
-            var fromJSON = Item.GetParameters();
-            foreach (var key in fromJSON.Keys.Where(k => k.ToLower().StartsWith("rep_")))
+            var parameters = Item.GetParameters();
+            foreach (var key in parameters.Keys.Where(k => k.ToLower().StartsWith("rep_")))
             {
                 string parameterName = key.Substring(4);
                 Enumerations.DataTypeSimple dataType = Enumerations.DataTypeSimple.String;
-                string value = fromJSON[key];
+                string value = parameters[key];
                 if( parameterName.ToLower().StartsWith("date_"))
                 {
                     dataType = Enumerations.DataTypeSimple.Datetime;

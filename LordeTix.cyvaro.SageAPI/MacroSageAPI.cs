@@ -24,7 +24,7 @@ namespace LordeTix.cyvaro.SageAPI
                 TraceLog.LogVerbose("MacroSageAPI");
                 // The Context is created per call and disposed at the end, so nothing from it
                 // outlives one macro run.
-                using (var _context = new Context(base.Mandant, base.Context.ApplicationDate, base.Context.ApplicationYear))
+                using (var context = new Context(base.Mandant, base.Context.ApplicationDate, base.Context.ApplicationYear))
                 {
                     // Init must run before any GetParameter or _item use, because both depend on
                     // the state it sets.
@@ -49,7 +49,7 @@ namespace LordeTix.cyvaro.SageAPI
                         var ignoreFields = GetParameterList("IgnoreFields");
                         TraceLog.LogVerbose("ignoreFields " + GetParameter("IgnoreFields"));
 
-                        var dbhelper = new DBHelper(_context);
+                        var dbhelper = new DBHelper(context);
 
                         dbhelper.Update(table, keyFields, updateFields, ignoreFields, _item.GetFelderFromJSON(true));
 
@@ -74,7 +74,7 @@ namespace LordeTix.cyvaro.SageAPI
                         var ignoreFields = GetParameterList("IgnoreFields");
                         TraceLog.LogVerbose("ignoreFields " + GetParameter("IgnoreFields"));
 
-                        var dbhelper = new DBHelper(_context);
+                        var dbhelper = new DBHelper(context);
 
                         int? autoID;
                         int? tan;
@@ -124,11 +124,11 @@ namespace LordeTix.cyvaro.SageAPI
                         var FieldsVKSum = FunctionManager.GetFieldName(_item, "Gesamtpreis");
                         var FieldsVKRabatt = FunctionManager.GetFieldName(_item, "Rabatt");
 
-                        var _belegHelper = new BelegHelper(_context);
+                        var belegHelper = new BelegHelper(context);
 
                         decimal einzelpreis = 0;
                         decimal rabatt = 0;
-                        _belegHelper.GetVKEinzelpreis(vk, artikelnummer, AuspraegungID, kto, belegdatum, menge, ref einzelpreis, ref rabatt);
+                        belegHelper.GetVKEinzelpreis(vk, artikelnummer, AuspraegungID, kto, belegdatum, menge, ref einzelpreis, ref rabatt);
 
                         _item.SetVariableValue(FieldsVK, StaticConvert.AsString(einzelpreis));
                         // The total is unit price times quantity with the discount not applied.
@@ -163,12 +163,12 @@ namespace LordeTix.cyvaro.SageAPI
                         var reportname = _item.GetParameterString("Reportname");
                         TraceLog.LogVerbose("Reportname " + reportname);
 
-                        using (var _printer= new BelegPrinthelper(_context,  _item.GetAuthToken()))
+                        using (var printHelper= new BelegPrinthelper(context,  _item.GetAuthToken()))
                         {
                             List<string> aFiles = null;
                             // The numeric type passed to Print depends only on VK. Only the first
                             // produced file is reported back as APIResult.
-                            bool ok = _printer.Print(belegid, vk ? 4000 : 4100, out aFiles, filename, directory, reportname);
+                            bool ok = printHelper.Print(belegid, vk ? 4000 : 4100, out aFiles, filename, directory, reportname);
                             if (ok)
                             {
                                 if (aFiles != null && aFiles.Count > 0)
@@ -180,7 +180,7 @@ namespace LordeTix.cyvaro.SageAPI
                                 // printer only when Preview is explicitly false.
                                 if (!(preview ?? true))
                                 {
-                                    _printer.PrintPDF(aFiles, printername);
+                                    printHelper.PrintPDF(aFiles, printername);
                                 }
                             }
                             TraceLog.LogVerbose($"Macro erfolgreich {ok} erzeugte Reportdateien {aFiles.MakeCSV(Environment.NewLine)}");

@@ -45,12 +45,12 @@ namespace LordeTix.cyvaro.SageAPI
         public const string SageAPI_Function_Druck = @"SageAPIFunction.Druck";
 
         public const string Batchpad_Function_Beleggenerator = @"LordeTix.Beleggenerator";
-        public static readonly HashSet<string> Bachtpad_Functions_Execute = new HashSet<string>(new[] { Batchpad_Function_Beleggenerator });
+        public static readonly HashSet<string> Batchpad_Functions_Execute = new HashSet<string>(new[] { Batchpad_Function_Beleggenerator });
 
         public const int File_Upload_Max_MB = 6;
 
        public const int Image_ThumbnailWidth = 80;
-       public const int Image_ThumbnailHeigth = 80;
+       public const int Image_ThumbnailHeight = 80;
 
 
 

@@ -67,10 +67,10 @@ namespace LordeTix.cyvaro.SageAPI
                 }
             }
 
-            var i = _namedParameters.TryGetItem("_" + name);
-            if (i != null)
+            var namedParameter = _namedParameters.TryGetItem("_" + name);
+            if (namedParameter != null)
             {
-                return i.Value;
+                return namedParameter.Value;
             }
             return _item.GetParameterString(name);
         }
@@ -78,14 +78,14 @@ namespace LordeTix.cyvaro.SageAPI
         protected System.Collections.Generic.List<string> GetParameterList(string name)
         {
             System.Collections.Generic.List<string> list = null;
-            var list2 = this.GetParameter(name);
-            if (string.IsNullOrWhiteSpace(list2))
+            var value = this.GetParameter(name);
+            if (string.IsNullOrWhiteSpace(value))
             {
                 list = new System.Collections.Generic.List<string>();
             }
             else
             {
-                list = list2.Split(",", false).ToList();
+                list = value.Split(",", false).ToList();
             }
             return list;
         }

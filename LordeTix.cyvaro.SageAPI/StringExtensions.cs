@@ -112,9 +112,9 @@ namespace LordeTix.cyvaro.SageAPI
         /// </summary>
         /// <param name="str">The string to modify.</param>
         /// <param name="separator">Separator used for splitting.</param>
-        /// <param name="removeEmpyEntries">Remove empty entries when splitting.</param>
+        /// <param name="removeEmptyEntries">Remove empty entries when splitting.</param>
         /// <returns>Array of splitted parts of string.</returns>
-        public static string[] Split(this string str, string separator, bool removeEmpyEntries = false)
+        public static string[] Split(this string str, string separator, bool removeEmptyEntries = false)
         {
             if (separator == null)
             {
@@ -124,7 +124,7 @@ namespace LordeTix.cyvaro.SageAPI
             str = StaticConvert.AsString(str);
             // With RemoveEmptyEntries, adjacent separators give no empty parts. For example,
             // "a,,b" split on "," gives "a" and "b" instead of "a", "" and "b".
-            return str.Split(new string[] { separator }, removeEmpyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+            return str.Split(new string[] { separator }, removeEmptyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
         }
 
         /// <summary>

@@ -28,8 +28,7 @@ namespace LordeTix.Beleggenerator
         /// </summary>
         protected string GetElementAttribute(string attribute, string attribute2 = null)
         {
-            string retVal = null;
-            retVal = _XMLElement.Attribute(attribute)?.Value;
+            string retVal = _XMLElement.Attribute(attribute)?.Value;
             if (attribute2 != null && String.IsNullOrEmpty(retVal))
             {
                 retVal = _XMLElement.Attribute(attribute2)?.Value;

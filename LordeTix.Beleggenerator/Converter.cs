@@ -143,7 +143,7 @@ namespace LordeTix.Beleggenerator
                         return -1;
                 }
                 if (value is bool)
-                    return ((bool)value ? (int?)-1 : (int?)0);
+                    return ((bool)value ? -1 : 0);
 
                 // Failures give null here, so a caller can tell them apart from a real 0.
                 return Convert.ToInt32(value);
@@ -239,7 +239,7 @@ namespace LordeTix.Beleggenerator
                         return 1;
                 }
                 if (value is bool)
-                    return ((bool)value != false ? (byte)1 : (byte)0);
+                    return ((bool)value ? (byte)1 : (byte)0);
                 // Values outside 0..255, such as 300 or -1, throw and end as 0.
                 return Convert.ToByte(value);
             }

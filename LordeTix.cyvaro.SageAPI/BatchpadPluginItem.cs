@@ -280,7 +280,7 @@ namespace LordeTix.cyvaro.SageAPI
 
         public string GetArgsString(string name)
         {
-            return StaticConvert.AsString((object)GetArgs(name));
+            return StaticConvert.AsString(GetArgs(name));
         }
 
         public string GetArgsStringOrNull(string name)

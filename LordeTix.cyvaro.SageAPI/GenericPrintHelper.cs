@@ -39,9 +39,8 @@ namespace LordeTix.cyvaro.SageAPI
             string fileNameOnly = System.IO.Path.GetFileName(fullExportPath);
 
             string sprache = "de";
-            string reportBezeichnung = reportname;
 
-            GetReportNamedParameter(sprache, fileNameOnly, reportBezeichnung);
+            GetReportNamedParameter(sprache, fileNameOnly, reportname);
             GetReportNamedParameter();
             return Print(out generatedFile, fullExportPath, reportname);
         }

@@ -48,8 +48,7 @@ namespace LordeTix.cyvaro.SageAPI
                 if (!string.IsNullOrEmpty(officeLinePath))
                 {
                     if (!officeLinePath.EndsWith(@"\")) officeLinePath = officeLinePath + @"\";
-                    string path = officeLinePath;
-                    path = path + "LordeTix\\" + name.Substring(0, name.IndexOf(", ")) + ".dll";
+                    string path = officeLinePath + "LordeTix\\" + name.Substring(0, name.IndexOf(", ")) + ".dll";
                     if (File.Exists(path))
                     {
                         TraceLog.LogVerbose($"Assembly.Load({path})");

@@ -53,7 +53,6 @@ namespace LordeTix.cyvaro.SageAPI
 
             string result = string.Empty;
             var myAssembly = Assembly.GetExecutingAssembly();
-            var names = myAssembly.GetManifestResourceNames();
             var resourceFile = MyConstants.Resource_File_TemplatePath + @"." + file;
             using (var stream = myAssembly.GetManifestResourceStream(resourceFile))
             using (var reader = new System.IO.StreamReader(stream, Encoding.Default))
@@ -68,7 +67,6 @@ namespace LordeTix.cyvaro.SageAPI
             TraceLog.LogVerbose("Get template binary '" + file + "'");
 
             var myAssembly = Assembly.GetExecutingAssembly();
-            var names = myAssembly.GetManifestResourceNames();
             var resourceFile = MyConstants.Resource_File_TemplatePath + @"." + file;
             using (System.IO.Stream stream = myAssembly.GetManifestResourceStream(resourceFile))
             {

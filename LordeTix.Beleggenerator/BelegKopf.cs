@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Sagede.OfficeLine.Wawi.Tools;
 
 namespace LordeTix.Beleggenerator
 {
@@ -137,11 +138,11 @@ namespace LordeTix.Beleggenerator
                 else
                 {
                     var erfassungsartNummer = Converter.AsInteger(erfassungsart);
-                    if (erfassungsartNummer == 4000)
+                    if (erfassungsartNummer == (int)Erfassungsart.VKLieferung)
                     {
                         isVK = true;
                     }
-                    else if (erfassungsartNummer == 4100)
+                    else if (erfassungsartNummer == (int)Erfassungsart.EKLieferung)
                     {
                         isVK = false;
                     }

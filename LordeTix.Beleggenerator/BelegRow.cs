@@ -136,19 +136,19 @@ namespace LordeTix.Beleggenerator
                     s = s.ToLower();
                     if (s.StartsWith("artikel"))
                     {
-                        this.Positionstyp = 1;
+                        this.Positionstyp = (int)Sagede.OfficeLine.Wawi.Tools.Positionstyp.Artikel;
                     }
                     else if (s.StartsWith("text"))
                     {
-                        this.Positionstyp = 3;
+                        this.Positionstyp = (int)Sagede.OfficeLine.Wawi.Tools.Positionstyp.Text;
                     }
                     else if (s.StartsWith("alternativ"))
                     {
-                        this.Positionstyp = 4;
+                        this.Positionstyp = (int)Sagede.OfficeLine.Wawi.Tools.Positionstyp.Alternativ;
                     }
                     else if (s.StartsWith("optional"))
                     {
-                        this.Positionstyp = 7;
+                        this.Positionstyp = (int)Sagede.OfficeLine.Wawi.Tools.Positionstyp.Optional;
                     }
                     else if (Converter.AsIntegerOrNull(p).GetValueOrDefault() > 0)
                     {

@@ -1,4 +1,5 @@
 using Sagede.OfficeLine.Data;
+using Sagede.OfficeLine.Wawi.Tools;
 using Sagede.Shared.RealTimeData.Common;
 using System.Collections.Generic;
 
@@ -88,7 +89,7 @@ internal class BelegPrinthelper : PrintHelper
 
     private List<string> ReportDataByBelID(int belId, int erfassungsTyp)
     {
-        // Only standard print setups match, for this mandant or mandant 0. 4000 selects the VK
+        // Only standard print setups match, for this mandant or mandant 0. VKLieferung selects the VK
         // document table and any other value selects EK. Druckindex sets the print order.
         string sql = string.Format(@"
             SELECT DB.BerichtName FROM KHKDruckprozesse2 D 
@@ -98,7 +99,7 @@ internal class BelegPrinthelper : PrintHelper
             AND D.Typ = {0} 
             AND D.Mandant IN ({1}, 0) 
             AND Belegkennzeichen = (SELECT TOP 1 Belegkennzeichen FROM KHK{2}Belege WHERE BelID = {3} AND Mandant = {4}) 
-            ORDER BY B.Belegkennzeichen, DB.Druckindex", erfassungsTyp, SageMandantID, (erfassungsTyp == 4000) ? "VK" : "EK", belId, SageMandantID);
+            ORDER BY B.Belegkennzeichen, DB.Druckindex", erfassungsTyp, SageMandantID, (erfassungsTyp == (int)Erfassungsart.VKLieferung) ? "VK" : "EK", belId, SageMandantID);
         List<string> reportList = [];
         using (var reader = SageMandant.MainDevice.ConnectionAdoNet.ExecuteReader(sql))
         {
@@ -117,6 +118,6 @@ internal class BelegPrinthelper : PrintHelper
 
     private string BelegLookup(int belId, string spalte, int erfassungsArt)
     {
-        return SageMandant.MainDevice.ConnectionAdoNet.Lookup.GetString(spalte, (erfassungsArt == 4000) ? "KHKVKBelege" : "KHKEKBelege", $"BelID = {belId} AND Mandant = {SageMandantID}");
+        return SageMandant.MainDevice.ConnectionAdoNet.Lookup.GetString(spalte, (erfassungsArt == (int)Erfassungsart.VKLieferung) ? "KHKVKBelege" : "KHKEKBelege", $"BelID = {belId} AND Mandant = {SageMandantID}");
     }
 }

@@ -73,7 +73,7 @@ namespace LordeTix.cyvaro.SageAPI
                 {
 					var keys = DecodeKeys(request.Key);
 					var strFileName = StaticConvert.AsString(keys[0]);
-					var maxSize = 6;
+					var maxSize = MyConstants.File_Upload_Max_MB;
 					var bCompress = false;
 
 					if (keys.Length > 1)
@@ -83,7 +83,7 @@ namespace LordeTix.cyvaro.SageAPI
 
 					if (maxSize == 0)
 					{
-	    				maxSize = 6;
+	    				maxSize = MyConstants.File_Upload_Max_MB;
 					}
 
 					if (keys.Length > 2)
@@ -151,7 +151,7 @@ namespace LordeTix.cyvaro.SageAPI
     
     						if (bCompress)
     						{
-        						bytes = ImageHelper.GetImageThumbNail(bytes, strFileName, 80, 80);
+        						bytes = ImageHelper.GetImageThumbNail(bytes, strFileName, MyConstants.Image_ThumbnailWidth, MyConstants.Image_ThumbnailHeight);
     						}
     
     						BlobItem dc = new BlobItem()

@@ -1,5 +1,6 @@
 using Sagede.OfficeLine.Engine;
 using Sagede.OfficeLine.Shared;
+using Sagede.OfficeLine.Wawi.Tools;
 using Sagede.Shared.RealTimeData;
 using System;
 using System.Collections.Generic;
@@ -108,7 +109,7 @@ namespace LordeTix.cyvaro.SageAPI
                         using (var helper = new BelegPrinthelper(Context, item.GetAuthToken()))
                         {
                             List<string> generatedFiles = null;
-                            bool printed = helper.Print(belID, vk ? 4000 : 4100, out generatedFiles, fileName, directory, reportname);
+                            bool printed = helper.Print(belID, vk ? (int)Erfassungsart.VKLieferung : (int)Erfassungsart.EKLieferung, out generatedFiles, fileName, directory, reportname);
                             if (printed && generatedFiles != null)
                             {
                                 if (preview && generatedFiles.Count > 0)

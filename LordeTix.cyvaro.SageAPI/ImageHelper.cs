@@ -109,10 +109,9 @@ namespace LordeTix.cyvaro.SageAPI
 
         /// <summary>
         /// Falls back to the untouched input when the name has no known image extension or resizing
-        /// fails. Callers therefore always get bytes back, never null unless they passed null. The
-        /// default 80 x 80 matches MyConstants.Image_Thumbnail*.
+        /// fails. Callers therefore always get bytes back, never null unless they passed null.
         /// </summary>
-        static public byte[] GetImageThumbNail(byte[] inputData, string filename, int width = 80, int height = 80)
+        static public byte[] GetImageThumbNail(byte[] inputData, string filename, int width = MyConstants.Image_ThumbnailWidth, int height = MyConstants.Image_ThumbnailHeight)
         {
             if (IsImage(filename))
             {

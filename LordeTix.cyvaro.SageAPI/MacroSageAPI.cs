@@ -3,6 +3,7 @@ using Sagede.OfficeLine.Shared.RealTimeData.MacroProcess;
 using Sagede.Shared.RealTimeData.Common;
 using System.Collections.Generic;
 using Sagede.Core.Data;
+using Sagede.OfficeLine.Wawi.Tools;
 
 namespace LordeTix.cyvaro.SageAPI
 {
@@ -168,7 +169,7 @@ namespace LordeTix.cyvaro.SageAPI
                             List<string> aFiles = null;
                             // The numeric type passed to Print depends only on VK. Only the first
                             // produced file is reported back as APIResult.
-                            bool ok = printHelper.Print(belegid, vk ? 4000 : 4100, out aFiles, filename, directory, reportname);
+                            bool ok = printHelper.Print(belegid, vk ? (int)Erfassungsart.VKLieferung : (int)Erfassungsart.EKLieferung, out aFiles, filename, directory, reportname);
                             if (ok)
                             {
                                 if (aFiles != null && aFiles.Count > 0)

@@ -19,11 +19,8 @@ namespace LordeTix.cyvaro.SageAPI
         public const string RootKey = "Root";
 
 
-        /// <summary>
-        /// The version "9.0" is a literal here, kept in step with MyConstants.Sage_Version.
-        /// </summary>
-        public static string ApplicationServerKey { get { return RegPathSage + @"\" + RegPathApplicationServer + @"\9.0";  } }
-        public static string OfficeLineKey { get { return RegPathSage + @"\" + RegPathOfficeLine + @"\9.0"; } }
+        public static string ApplicationServerKey { get { return RegPathSage + @"\" + RegPathApplicationServer + @"\" + MyConstants.Sage_Version;  } }
+        public static string OfficeLineKey { get { return RegPathSage + @"\" + RegPathOfficeLine + @"\" + MyConstants.Sage_Version; } }
 
         /// <summary>
         /// Null when the key or value is missing. The cast throws if the value is not a string.

@@ -37,7 +37,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job1_generates_a_document_per_head_row_from_sql_tables()
+        public void Generates_a_document_per_head_row_from_sql_tables()
         {
             using (var host = HostWithImport())
             {
@@ -52,7 +52,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job2_generates_from_passed_tables_and_writes_values_back()
+        public void Generates_from_passed_tables_and_writes_values_back()
         {
             var kopf = new DataTable();
             kopf.Columns.Add("Nr", typeof(int));
@@ -93,7 +93,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job3_macro_returns_the_generated_documents()
+        public void Macro_returns_the_generated_documents()
         {
             using (var host = HostWithImport())
             {

@@ -49,7 +49,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job7_document_print_preview_returns_the_pdf_named_after_the_document()
+        public void Document_print_preview_returns_the_pdf_named_after_the_document()
         {
             using (var host = HostWithDocument())
             {
@@ -82,7 +82,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job8_generation_prints_the_new_document()
+        public void Generation_prints_the_new_document()
         {
             using (var host = HostWithDocument())
             {
@@ -100,7 +100,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job9_report_print_exports_the_typed_report_parameters()
+        public void Report_print_exports_the_typed_report_parameters()
         {
             using (var host = new TestHost())
             {

@@ -49,7 +49,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job4_update_changes_the_row_picked_by_the_key_fields()
+        public void Update_changes_the_row_picked_by_the_key_fields()
         {
             using (var host = HostWithNotes())
             {
@@ -71,7 +71,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job5_insert_returns_the_new_identity_and_tan()
+        public void Insert_returns_the_new_identity_and_tan()
         {
             using (var host = HostWithNotes())
             {
@@ -84,7 +84,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job6_price_lookup_fills_price_total_and_discount()
+        public void Price_lookup_fills_price_total_and_discount()
         {
             using (var host = new TestHost())
             {
@@ -108,7 +108,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job10_an_external_plugin_is_loaded_by_name()
+        public void An_external_plugin_is_loaded_by_name()
         {
             using (var host = new TestHost())
             {
@@ -181,7 +181,7 @@ namespace LordeTix.Tests
         internal static string ResultVariable(DataContainer item, string name) => new BatchpadPluginItem(item).GetResultVariable(name)?.Value;
 
         [Fact]
-        public void Job11_batch_job_generates_documents_from_its_data_tables()
+        public void Batch_job_generates_documents_from_its_data_tables()
         {
             using (var host = new TestHost())
             {
@@ -212,7 +212,7 @@ namespace LordeTix.Tests
         private static DataActionResult<DataContainer> Download(TestHost host, string key) => host.Service<BlobDataService>().GetItem(new DataActionRequest { Key = key });
 
         [Fact]
-        public void Job12_and_13_upload_writes_the_file_and_download_returns_it()
+        public void Upload_writes_the_file_and_download_returns_it()
         {
             using (var host = new TestHost())
             {
@@ -298,7 +298,7 @@ namespace LordeTix.Tests
         }
 
         [Fact]
-        public void Job14_macro_inserts_from_parameter1_into_the_record()
+        public void Macro_inserts_from_parameter1_into_the_record()
         {
             using (var host = HostWithNotes())
             {

@@ -259,12 +259,13 @@ namespace LordeTix.Tests
                 Assert.Equal(DataActionStatus.ValidationFailed, Upload(host, "", new byte[1]).Status);
                 Assert.Equal(DataActionStatus.NotFound, Download(host, Path.Combine(host.Folder, "fehlt.txt")).Status);
 
-                // Files outside the blob folder are neither written nor read.
-                string program = typeof(ServiceTests).Assembly.Location;
-                string beside = Path.Combine(Path.GetDirectoryName(program), Guid.NewGuid().ToString("N") + ".txt");
+                // Files outside the blob folder (by default the temp folder) are neither written nor read:
+                // the framework's own library lies outside it wherever the checkout lies.
+                string outside = typeof(object).Assembly.Location;
+                string beside = Path.Combine(Path.GetDirectoryName(outside), Guid.NewGuid().ToString("N") + ".txt");
                 Assert.Equal(DataActionStatus.ValidationFailed, Upload(host, beside, new byte[1]).Status);
                 Assert.False(File.Exists(beside));
-                Assert.Equal(DataActionStatus.NotFound, Download(host, program).Status);
+                Assert.Equal(DataActionStatus.NotFound, Download(host, outside).Status);
             }
         }
 
